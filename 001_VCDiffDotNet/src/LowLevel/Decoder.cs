@@ -1,0 +1,121 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace VCDiffDotNet.LowLevel
+{
+    /// <summary>
+    /// Owns one native VCDiffWrapper, with the same ownership rules as Encoder. It is released on
+    /// re-initialisation or on Dispose().
+    /// </summary>
+    public class Decoder : IDisposable
+    {
+        unsafe private VCDiffWrapper* vcdiffWrapper;
+
+        public unsafe void InitDecoder(
+            byte[] source,
+            [MarshalAs(UnmanagedType.U1)] bool allow_vcd_target,
+            int max_target_file_size,
+            int max_target_window_size)
+        {
+            // Re-initialising frees the previous native object before allocating a new one.
+            if (this.vcdiffWrapper != null)
+            {
+                VCDiffWrapper* object1 = this.vcdiffWrapper;
+                Module1.ob(object1);      // Calling the destructor
+                Module1.delete(object1);
+            }
+            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)Module1.@new((uint)40));
+            VCDiffWrapper* object2;
+            // If construction throws, the raw block is freed. Otherwise vcdiffWrapper takes
+            // ownership.
+            bool constructed = false;
+            try
+            {
+                object2 = memory != null ? Module1.oa(memory) : null;
+                constructed = true;
+            }
+            finally
+            {
+                if (!constructed)
+                    Module1.delete(memory);
+            }
+            this.vcdiffWrapper = object2;
+
+            // Order matters: the limits are set after construction, the dictionary is passed
+            // through ny, and nq runs last.
+            Module1.nt(object2, allow_vcd_target);
+            // The int limits are reinterpreted as uint, so a negative value wraps. For example, -1
+            // becomes 4294967295.
+            Module1.ns(this.vcdiffWrapper, (uint)max_target_file_size);
+            object2 = this.vcdiffWrapper;
+            Module1.nr(object2, (uint)max_target_window_size);
+
+            // The unmanaged copy exists only for the ny call and is freed right after it.
+            IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(source.Length);
+            try
+            {
+                //copy the managed byte array to the unmanaged memory.
+                System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
+
+                object2 = this.vcdiffWrapper;
+                Module1.ny(object2, (sbyte*)p.ToPointer(), (uint)source.Length);
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
+            }
+
+            Module1.nq(this.vcdiffWrapper);
+        }
+
+        /// <summary>
+        /// Uses the pointer set by InitDecoder, so InitDecoder must be called first.
+        /// </summary>
+        public unsafe void StartDecoding()
+        {
+            Module1.np(this.vcdiffWrapper);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool FinishDecoding()
+        {
+            return Module1.nn(this.vcdiffWrapper);
+        }
+
+        public unsafe Decoder()
+        {
+            this.vcdiffWrapper = null;
+        }
+
+        private unsafe void __dtor()
+        {
+            if (this.vcdiffWrapper != null)
+            {
+                VCDiffWrapper* object1 = this.vcdiffWrapper;
+                Module1.ob(object1);
+                Module1.delete(object1);
+                // Clearing the pointer makes a repeated Dispose a no-op.
+                this.vcdiffWrapper = null;
+            }
+        }
+
+        private void __finalize()
+        {
+            return;
+        }
+
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+                this.__dtor();
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

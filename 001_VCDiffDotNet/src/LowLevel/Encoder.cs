@@ -1,0 +1,104 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace VCDiffDotNet.LowLevel
+{
+    /// <summary>
+    /// Owns one native VCDiffWrapper through a raw pointer. It is released when InitEncoder
+    /// replaces it or when Dispose() runs.
+    /// </summary>
+    public class Encoder : IDisposable
+    {
+        unsafe private VCDiffWrapper* vcdiffWrapper;
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool InitEncoder(
+            byte[] source,
+            [System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool checksum,
+            [System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool interleaved,
+            [System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool json,
+            [System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool target_matches)
+        {
+            // Calling InitEncoder again frees the earlier native object first, so one instance can
+            // be re-initialised with another dictionary.
+            if (this.vcdiffWrapper != null)
+            {
+                VCDiffWrapper* object1 = this.vcdiffWrapper;
+                Module1.ob(object1);      // Calling the destructor
+                Module1.delete(object1);
+            }
+            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)Module1.@new((uint)40));
+            VCDiffWrapper* object2;
+            // If the construction step throws, the finally frees the raw block so it does not
+            // leak. Once constructed, ownership passes to vcdiffWrapper.
+            bool constructed = false;
+            try
+            {
+                // A failed raw allocation leaves object2 null.
+                object2 = memory != null ? Module1.oa(memory) : null;
+                constructed = true;
+            }
+            finally
+            {
+                if (!constructed)
+                    Module1.delete(memory);
+            }
+            this.vcdiffWrapper = object2;
+            Module1.nz(object2, checksum, interleaved, json, target_matches);
+
+            // The unmanaged copy of the dictionary lives only for the ny call. It is freed before
+            // nx runs.
+            IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(source.Length);
+            try
+            {
+                //copy the managed byte array to the unmanaged memory.
+                System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
+
+                VCDiffWrapper* object3 = this.vcdiffWrapper;
+                Module1.ny(object3, (sbyte*)p.ToPointer(), (uint)source.Length);
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
+            }
+            // The result of nx is the outcome of initialisation, returned as a one-byte bool.
+            return Module1.nx(this.vcdiffWrapper);
+        }
+
+        public unsafe Encoder()
+        {
+            this.vcdiffWrapper = null;
+        }
+
+        private unsafe void __dtor()
+        {
+            if (this.vcdiffWrapper != null)
+            {
+                VCDiffWrapper* object1 = this.vcdiffWrapper;
+                Module1.ob(object1);
+                Module1.delete(object1);
+                this.vcdiffWrapper = null;
+            }
+        }
+
+        private void __finalize()
+        {
+            return;
+        }
+
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // Only Dispose(true) reaches __dtor.
+            if (disposing)
+                this.__dtor();
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

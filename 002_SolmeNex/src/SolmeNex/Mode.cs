@@ -1,0 +1,8 @@
+namespace SolmeNex
+{
+    public enum Mode
+    {
+        Install = 0,
+        Update = 1
+    }
+}

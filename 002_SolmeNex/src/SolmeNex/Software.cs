@@ -1,0 +1,8 @@
+namespace SolmeNex
+{
+    public enum Software
+    {
+        BrimeVia = 0,
+        ProAvok = 1
+    }
+}
