@@ -77,6 +77,24 @@ namespace VCDiffDotNet.LowLevel
             Module1.np(this.vcdiffWrapper);
         }
 
+        /// <summary>
+        /// Takes the delta in pieces of any size; output holds the target bytes decoded so far
+        /// from this piece, handed over by Tools.Convert.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool DecodeChunk(byte[] data, out byte[] output)
+        {
+            sbyte* buff;
+            uint size;
+            bool result;
+            fixed (byte* p = data)
+            {
+                result = Module1.no(this.vcdiffWrapper, (sbyte*)p, (uint)data.Length, &buff, &size);
+            }
+            output = Tools.Convert(buff, size);
+            return result;
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool FinishDecoding()
         {

@@ -66,6 +66,41 @@ namespace VCDiffDotNet.LowLevel
             return Module1.nx(this.vcdiffWrapper);
         }
 
+        // Each step hands its native output to Tools.Convert, which frees it.
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool StartEncoding(out byte[] output)
+        {
+            sbyte* buff;
+            uint size;
+            bool result = Module1.nw(this.vcdiffWrapper, &buff, &size);
+            output = Tools.Convert(buff, size);
+            return result;
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool EncodeChunk(byte[] data, out byte[] output)
+        {
+            sbyte* buff;
+            uint size;
+            bool result;
+            fixed (byte* p = data)
+            {
+                result = Module1.nv(this.vcdiffWrapper, (sbyte*)p, (uint)data.Length, &buff, &size);
+            }
+            output = Tools.Convert(buff, size);
+            return result;
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool FinishEncoding(out byte[] output)
+        {
+            sbyte* buff;
+            uint size;
+            bool result = Module1.nu(this.vcdiffWrapper, &buff, &size);
+            output = Tools.Convert(buff, size);
+            return result;
+        }
+
         public unsafe Encoder()
         {
             this.vcdiffWrapper = null;
