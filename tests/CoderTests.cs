@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Encoding = System.Text.Encoding;
+using VCDiffDotNet;
 using VCDiffDotNet.LowLevel;
 using Xunit;
 
@@ -110,5 +111,25 @@ public class CoderTests
         byte[] delta = { 0xD6, 0xC3, 0xC4, 0, 0, 0, 10, 4, 0, 4, 1, 0, (byte)'a', (byte)'b', (byte)'c', (byte)'d', 5, 2, 4, 0, 7, 4, 0, 0, 1, 1, 20, 0 };
         Assert.Equal("abcdabcd", Encoding.ASCII.GetString(Decode(new byte[0], delta)));
         Assert.Null(Decode(new byte[0], delta, allowVcdTarget: false));
+    }
+
+    [Fact]
+    public void VCDiffCodesWholeStreamsChunkByChunk()
+    {
+        VCDiff vcdiff = new VCDiff(new Setting { BufferSize = 1000 });
+        MemoryStream delta = new MemoryStream(), target = new MemoryStream();
+        vcdiff.Encode(new MemoryStream(Dictionary), new MemoryStream(Target), delta);
+        vcdiff.Decode(new MemoryStream(Dictionary), new MemoryStream(delta.ToArray()), target);
+        Assert.Equal(Target, target.ToArray());
+    }
+
+    [Fact]
+    public void VCDiffPassesItsSettingToTheCoder()
+    {
+        MemoryStream delta = new MemoryStream();
+        new VCDiff(new Setting { Interleaved = true }).Encode(new MemoryStream(Dictionary), new MemoryStream(Target), delta);
+        Assert.Equal((byte)'S', delta.ToArray()[3]);
+        VCDiff limited = new VCDiff(new Setting { MaxTargetFileSize = Target.Length - 1 });
+        Assert.Throws<InvalidDataException>(() => limited.Decode(new MemoryStream(Dictionary), new MemoryStream(delta.ToArray()), new MemoryStream()));
     }
 }
