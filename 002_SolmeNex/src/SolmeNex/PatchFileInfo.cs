@@ -145,16 +145,16 @@ namespace SolmeNex
                 }
             }
 
+            if (!Directory.Exists(LocalUpdatePath))
+            {
+                Directory.CreateDirectory(LocalUpdatePath);
+            }
             if (Name.IndexOf(".patch") > 0)
             {
                 ApplyPatch(data);
             }
             else
             {
-                if (!Directory.Exists(LocalUpdatePath))
-                {
-                    Directory.CreateDirectory(LocalUpdatePath);
-                }
                 File.WriteAllBytes(FullLocalUpdatePath, data);
             }
 
