@@ -25,6 +25,7 @@ namespace Updater
                     new PatchFileInfo { Name = Path.GetFileName(new Uri(args[i]).LocalPath), LocalPath = "", InstallationPath = args[0], Location = args[i] }.Patch();
                     bar.Value = i;
                     bar.Refresh();
+                    Application.DoEvents();
                 }
                 form.Close();
             };
