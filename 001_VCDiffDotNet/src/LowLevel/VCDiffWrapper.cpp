@@ -86,6 +86,7 @@ bool nu(VCDiffWrapper* wrapper, char** buffer, uint32_t* size) {
 void nt(VCDiffWrapper* wrapper, bool allow_vcd_target) { wrapper->Decoder()->SetAllowVcdTarget(allow_vcd_target); }
 void ns(VCDiffWrapper* wrapper, uint32_t size) { wrapper->Decoder()->SetMaximumTargetFileSize(size); }
 void nr(VCDiffWrapper* wrapper, uint32_t size) { wrapper->Decoder()->SetMaximumTargetWindowSize(size); }
+// Makes the decoder ready: nt, ns and nr made it already when they ran, with the limits they set.
 void nq(VCDiffWrapper* wrapper) { wrapper->Decoder(); }
 void np(VCDiffWrapper* wrapper) { wrapper->decoder_->StartDecoding(wrapper->dictionary_, wrapper->dictionary_size_); }
 
