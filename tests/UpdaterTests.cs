@@ -79,6 +79,17 @@ public class UpdaterTests : IDisposable
         Assert.Equal("Checksum verification failed.", error.Message);
     }
 
+    [Fact]
+    public void ACutPatchThrowsAndWritesNoFile()
+    {
+        byte[] patch = files["app.txt.patch.gz"];
+        Array.Resize(ref patch, patch.Length / 2);
+        files["app.txt.patch.gz"] = patch;
+        Exception error = Assert.Throws<Exception>(() => Info("app.txt.patch.gz").Patch());
+        Assert.Equal("Patch failed.", error.Message);
+        Assert.False(File.Exists(Path.Combine(installation, "update", "bin", "app.txt")));
+    }
+
     [Theory]
     [InlineData("../../outside", "app.txt.gz")]
     [InlineData("", "../../app.txt.gz")]

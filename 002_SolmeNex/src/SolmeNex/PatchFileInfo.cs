@@ -196,9 +196,11 @@ namespace SolmeNex
                 decoder.InitDecoder(original, true, maxSize, maxSize);
                 decoder.StartDecoding();
                 byte[] chunk;
-                decoder.DecodeChunk(patchFile, out chunk);
+                if (!decoder.DecodeChunk(patchFile, out chunk) || !decoder.FinishDecoding())
+                {
+                    throw new Exception("Patch failed.");
+                }
                 result.AddRange(chunk);
-                decoder.FinishDecoding();
             }
 
             File.WriteAllBytes(FullLocalUpdatePath, result.ToArray());

@@ -75,9 +75,9 @@ namespace Updater
         private float CalculateRectangleWidth()
         {
             // Integer arithmetic, truncated before the float conversion: Value 150, Maximum 300
-            // gives 150 * 350 / 300 = 175. Minimum is not subtracted, so the fill follows Value /
-            // Maximum. A Maximum of 0 throws DivideByZeroException.
-            return (((this.Value * WIDTH) / this.Maximum));
+            // gives 150 * 350 / 300 = 175. The fill follows the share of the range from Minimum
+            // to Maximum; an empty range throws DivideByZeroException.
+            return (((this.Value - this.Minimum) * WIDTH) / (this.Maximum - this.Minimum));
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -110,7 +110,7 @@ namespace Updater
                     e.Graphics.DrawLine(Pen, MARGIN + ARC_WIDTH / 2, MARGIN, WIDTH - (MARGIN + ARC_WIDTH / 2), MARGIN);
                     e.Graphics.DrawLine(Pen, MARGIN + ARC_WIDTH / 2, MARGIN + ARC_HEIGHT, WIDTH - (MARGIN + ARC_WIDTH / 2), MARGIN + ARC_HEIGHT);
 
-                    if (this.Value > 0)
+                    if (this.Value > this.Minimum)
                     {
                         e.Graphics.FillPie(SolidBrush, MARGIN, MARGIN, ARC_WIDTH, ARC_HEIGHT, LEFTARC_STARTANGLE, LEFTARC_SWEEPANGLE);
                         // The left cap and margin (2 + 4, twice, so 12) are taken off the computed
@@ -127,6 +127,9 @@ namespace Updater
                         }
                     }
                 }
+                Pen.Dispose();
+                SolidBrush.Dispose();
+                EmptyBrush.Dispose();
             }
             catch (Exception ex)
             {
