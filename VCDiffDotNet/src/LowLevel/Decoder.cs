@@ -22,36 +22,36 @@ namespace VCDiffDotNet.LowLevel
             if (this.vcdiffWrapper != null)
             {
                 VCDiffWrapper* object1 = this.vcdiffWrapper;
-                Module1.ob(object1);      // Calling the destructor
-                Module1.delete(object1);
+                NativeMethods.Destroy(object1);      // Calling the destructor
+                NativeMethods.delete(object1);
             }
-            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)Module1.@new((uint)40));
+            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)NativeMethods.@new((uint)40));
             VCDiffWrapper* object2;
             // If construction throws, the raw block is freed. Otherwise vcdiffWrapper takes
             // ownership.
             bool constructed = false;
             try
             {
-                object2 = memory != null ? Module1.oa(memory) : null;
+                object2 = memory != null ? NativeMethods.Construct(memory) : null;
                 constructed = true;
             }
             finally
             {
                 if (!constructed)
-                    Module1.delete(memory);
+                    NativeMethods.delete(memory);
             }
             this.vcdiffWrapper = object2;
 
             // Order matters: the limits are set after construction, the dictionary is passed
-            // through ny, and nq runs last.
-            Module1.nt(object2, allow_vcd_target);
+            // through SetDictionary, and InitDecoder runs last.
+            NativeMethods.SetAllowVcdTarget(object2, allow_vcd_target);
             // The int limits are reinterpreted as uint, so a negative value wraps. For example, -1
             // becomes 4294967295.
-            Module1.ns(this.vcdiffWrapper, (uint)max_target_file_size);
+            NativeMethods.SetMaximumTargetFileSize(this.vcdiffWrapper, (uint)max_target_file_size);
             object2 = this.vcdiffWrapper;
-            Module1.nr(object2, (uint)max_target_window_size);
+            NativeMethods.SetMaximumTargetWindowSize(object2, (uint)max_target_window_size);
 
-            // The unmanaged copy exists only for the ny call and is freed right after it.
+            // The unmanaged copy exists only for the SetDictionary call and is freed right after it.
             IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(source.Length);
             try
             {
@@ -59,14 +59,14 @@ namespace VCDiffDotNet.LowLevel
                 System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
 
                 object2 = this.vcdiffWrapper;
-                Module1.ny(object2, (sbyte*)p.ToPointer(), (uint)source.Length);
+                NativeMethods.SetDictionary(object2, (sbyte*)p.ToPointer(), (uint)source.Length);
             }
             finally
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
             }
 
-            Module1.nq(this.vcdiffWrapper);
+            NativeMethods.InitDecoder(this.vcdiffWrapper);
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace VCDiffDotNet.LowLevel
         /// </summary>
         public unsafe void StartDecoding()
         {
-            Module1.np(this.vcdiffWrapper);
+            NativeMethods.StartDecoding(this.vcdiffWrapper);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace VCDiffDotNet.LowLevel
             bool result;
             fixed (byte* p = data)
             {
-                result = Module1.no(this.vcdiffWrapper, (sbyte*)p, (uint)data.Length, &buff, &size);
+                result = NativeMethods.DecodeChunk(this.vcdiffWrapper, (sbyte*)p, (uint)data.Length, &buff, &size);
             }
             output = Tools.Convert(buff, size);
             return result;
@@ -98,7 +98,7 @@ namespace VCDiffDotNet.LowLevel
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool FinishDecoding()
         {
-            return Module1.nn(this.vcdiffWrapper);
+            return NativeMethods.FinishDecoding(this.vcdiffWrapper);
         }
 
         public unsafe Decoder()
@@ -111,8 +111,8 @@ namespace VCDiffDotNet.LowLevel
             if (this.vcdiffWrapper != null)
             {
                 VCDiffWrapper* object1 = this.vcdiffWrapper;
-                Module1.ob(object1);
-                Module1.delete(object1);
+                NativeMethods.Destroy(object1);
+                NativeMethods.delete(object1);
                 // Clearing the pointer makes a repeated Dispose a no-op.
                 this.vcdiffWrapper = null;
             }

@@ -25,10 +25,10 @@ namespace VCDiffDotNet.LowLevel
             if (this.vcdiffWrapper != null)
             {
                 VCDiffWrapper* object1 = this.vcdiffWrapper;
-                Module1.ob(object1);      // Calling the destructor
-                Module1.delete(object1);
+                NativeMethods.Destroy(object1);      // Calling the destructor
+                NativeMethods.delete(object1);
             }
-            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)Module1.@new((uint)40));
+            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)NativeMethods.@new((uint)40));
             VCDiffWrapper* object2;
             // If the construction step throws, the finally frees the raw block so it does not
             // leak. Once constructed, ownership passes to vcdiffWrapper.
@@ -36,19 +36,19 @@ namespace VCDiffDotNet.LowLevel
             try
             {
                 // A failed raw allocation leaves object2 null.
-                object2 = memory != null ? Module1.oa(memory) : null;
+                object2 = memory != null ? NativeMethods.Construct(memory) : null;
                 constructed = true;
             }
             finally
             {
                 if (!constructed)
-                    Module1.delete(memory);
+                    NativeMethods.delete(memory);
             }
             this.vcdiffWrapper = object2;
-            Module1.nz(object2, checksum, interleaved, json, target_matches);
+            NativeMethods.SetEncoderFlags(object2, checksum, interleaved, json, target_matches);
 
-            // The unmanaged copy of the dictionary lives only for the ny call. It is freed before
-            // nx runs.
+            // The unmanaged copy of the dictionary lives only for the SetDictionary call. It is freed
+            // before InitEncoder runs.
             IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(source.Length);
             try
             {
@@ -56,14 +56,14 @@ namespace VCDiffDotNet.LowLevel
                 System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
 
                 VCDiffWrapper* object3 = this.vcdiffWrapper;
-                Module1.ny(object3, (sbyte*)p.ToPointer(), (uint)source.Length);
+                NativeMethods.SetDictionary(object3, (sbyte*)p.ToPointer(), (uint)source.Length);
             }
             finally
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
             }
-            // The result of nx is the outcome of initialisation, returned as a one-byte bool.
-            return Module1.nx(this.vcdiffWrapper);
+            // The result of InitEncoder is the outcome of initialisation, returned as a one-byte bool.
+            return NativeMethods.InitEncoder(this.vcdiffWrapper);
         }
 
         // Each step hands its native output to Tools.Convert, which frees it.
@@ -72,7 +72,7 @@ namespace VCDiffDotNet.LowLevel
         {
             sbyte* buff;
             uint size;
-            bool result = Module1.nw(this.vcdiffWrapper, &buff, &size);
+            bool result = NativeMethods.StartEncoding(this.vcdiffWrapper, &buff, &size);
             output = Tools.Convert(buff, size);
             return result;
         }
@@ -85,7 +85,7 @@ namespace VCDiffDotNet.LowLevel
             bool result;
             fixed (byte* p = data)
             {
-                result = Module1.nv(this.vcdiffWrapper, (sbyte*)p, (uint)data.Length, &buff, &size);
+                result = NativeMethods.EncodeChunk(this.vcdiffWrapper, (sbyte*)p, (uint)data.Length, &buff, &size);
             }
             output = Tools.Convert(buff, size);
             return result;
@@ -96,7 +96,7 @@ namespace VCDiffDotNet.LowLevel
         {
             sbyte* buff;
             uint size;
-            bool result = Module1.nu(this.vcdiffWrapper, &buff, &size);
+            bool result = NativeMethods.FinishEncoding(this.vcdiffWrapper, &buff, &size);
             output = Tools.Convert(buff, size);
             return result;
         }
@@ -111,8 +111,8 @@ namespace VCDiffDotNet.LowLevel
             if (this.vcdiffWrapper != null)
             {
                 VCDiffWrapper* object1 = this.vcdiffWrapper;
-                Module1.ob(object1);
-                Module1.delete(object1);
+                NativeMethods.Destroy(object1);
+                NativeMethods.delete(object1);
                 this.vcdiffWrapper = null;
             }
         }

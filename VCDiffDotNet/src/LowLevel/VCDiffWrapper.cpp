@@ -1,5 +1,6 @@
 // VCDiffDotNet's native half: the VCDiffWrapper that Encoder and Decoder own through a raw pointer,
-// over open-vcdiff, and the C entry points that Module1 declares. Built into libVCDiffWrapper.so.
+// over open-vcdiff, and the C entry points that NativeMethods declares. Built into
+// libVCDiffWrapper.so.
 #include <cstdlib>
 #include <cstring>
 #include <new>
@@ -22,7 +23,7 @@ class VCDiffWrapper {
     return decoder_;
   }
 
-  char* dictionary_ = nullptr;  // the copy made by ny, shared by the encoder and the decoder
+  char* dictionary_ = nullptr;  // the copy made by SetDictionary, shared by the encoder and the decoder
   uint32_t dictionary_size_ = 0;
   unsigned char format_ = VCD_STANDARD_FORMAT;
   bool target_matches_ = false;
@@ -33,7 +34,7 @@ class VCDiffWrapper {
 
 static_assert(sizeof(VCDiffWrapper) <= 40, "Encoder and Decoder allocate 40 bytes for a VCDiffWrapper");
 
-// Hands out a malloc'd copy of the output, never null, for Tools.Convert to free through oc.
+// Hands out a malloc'd copy of the output, never null, for Tools.Convert to free through FreeBuffer.
 static bool HandOut(bool succeeded, const std::string& output, char** buffer, uint32_t* size) {
   *buffer = static_cast<char*>(malloc(output.size() + 1));
   memcpy(*buffer, output.data(), output.size());
@@ -45,56 +46,56 @@ extern "C" {
 
 void* wrapper_new(uint32_t size) { return malloc(size); }
 void wrapper_delete(void* memory) { free(memory); }
-VCDiffWrapper* oa(void* memory) { return new (memory) VCDiffWrapper(); }
-void ob(VCDiffWrapper* wrapper) { wrapper->~VCDiffWrapper(); }
-void oc(char* buffer) { free(buffer); }
+VCDiffWrapper* Construct(void* memory) { return new (memory) VCDiffWrapper(); }
+void Destroy(VCDiffWrapper* wrapper) { wrapper->~VCDiffWrapper(); }
+void FreeBuffer(char* buffer) { free(buffer); }
 
-void nz(VCDiffWrapper* wrapper, bool checksum, bool interleaved, bool json, bool target_matches) {
+void SetEncoderFlags(VCDiffWrapper* wrapper, bool checksum, bool interleaved, bool json, bool target_matches) {
   wrapper->format_ = (checksum ? VCD_FORMAT_CHECKSUM : 0) | (interleaved ? VCD_FORMAT_INTERLEAVED : 0) | (json ? VCD_FORMAT_JSON : 0);
   wrapper->target_matches_ = target_matches;
 }
 
-void ny(VCDiffWrapper* wrapper, const char* dictionary, uint32_t size) {
+void SetDictionary(VCDiffWrapper* wrapper, const char* dictionary, uint32_t size) {
   free(wrapper->dictionary_);
   wrapper->dictionary_ = static_cast<char*>(malloc(size + 1));
   memcpy(wrapper->dictionary_, dictionary, size);
   wrapper->dictionary_size_ = size;
 }
 
-bool nx(VCDiffWrapper* wrapper) {
+bool InitEncoder(VCDiffWrapper* wrapper) {
   wrapper->hashed_ = new HashedDictionary(wrapper->dictionary_, wrapper->dictionary_size_);
   if (!wrapper->hashed_->Init()) return false;
   wrapper->encoder_ = new VCDiffStreamingEncoder(wrapper->hashed_, wrapper->format_, wrapper->target_matches_);
   return true;
 }
 
-bool nw(VCDiffWrapper* wrapper, char** buffer, uint32_t* size) {
+bool StartEncoding(VCDiffWrapper* wrapper, char** buffer, uint32_t* size) {
   std::string output;
   return HandOut(wrapper->encoder_->StartEncoding(&output), output, buffer, size);
 }
 
-bool nv(VCDiffWrapper* wrapper, const char* data, uint32_t length, char** buffer, uint32_t* size) {
+bool EncodeChunk(VCDiffWrapper* wrapper, const char* data, uint32_t length, char** buffer, uint32_t* size) {
   std::string output;
   return HandOut(wrapper->encoder_->EncodeChunk(data, length, &output), output, buffer, size);
 }
 
-bool nu(VCDiffWrapper* wrapper, char** buffer, uint32_t* size) {
+bool FinishEncoding(VCDiffWrapper* wrapper, char** buffer, uint32_t* size) {
   std::string output;
   return HandOut(wrapper->encoder_->FinishEncoding(&output), output, buffer, size);
 }
 
-void nt(VCDiffWrapper* wrapper, bool allow_vcd_target) { wrapper->Decoder()->SetAllowVcdTarget(allow_vcd_target); }
-void ns(VCDiffWrapper* wrapper, uint32_t size) { wrapper->Decoder()->SetMaximumTargetFileSize(size); }
-void nr(VCDiffWrapper* wrapper, uint32_t size) { wrapper->Decoder()->SetMaximumTargetWindowSize(size); }
-// Makes the decoder ready: nt, ns and nr made it already when they ran, with the limits they set.
-void nq(VCDiffWrapper* wrapper) { wrapper->Decoder(); }
-void np(VCDiffWrapper* wrapper) { wrapper->decoder_->StartDecoding(wrapper->dictionary_, wrapper->dictionary_size_); }
+void SetAllowVcdTarget(VCDiffWrapper* wrapper, bool allow_vcd_target) { wrapper->Decoder()->SetAllowVcdTarget(allow_vcd_target); }
+void SetMaximumTargetFileSize(VCDiffWrapper* wrapper, uint32_t size) { wrapper->Decoder()->SetMaximumTargetFileSize(size); }
+void SetMaximumTargetWindowSize(VCDiffWrapper* wrapper, uint32_t size) { wrapper->Decoder()->SetMaximumTargetWindowSize(size); }
+// Makes the decoder ready: the three setters made it already when they ran, with the limits they set.
+void InitDecoder(VCDiffWrapper* wrapper) { wrapper->Decoder(); }
+void StartDecoding(VCDiffWrapper* wrapper) { wrapper->decoder_->StartDecoding(wrapper->dictionary_, wrapper->dictionary_size_); }
 
-bool no(VCDiffWrapper* wrapper, const char* data, uint32_t length, char** buffer, uint32_t* size) {
+bool DecodeChunk(VCDiffWrapper* wrapper, const char* data, uint32_t length, char** buffer, uint32_t* size) {
   std::string output;
   return HandOut(wrapper->decoder_->DecodeChunk(data, length, &output), output, buffer, size);
 }
 
-bool nn(VCDiffWrapper* wrapper) { return wrapper->decoder_->FinishDecoding(); }
+bool FinishDecoding(VCDiffWrapper* wrapper) { return wrapper->decoder_->FinishDecoding(); }
 
 }  // extern "C"
