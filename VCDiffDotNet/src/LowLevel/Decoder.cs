@@ -21,18 +21,17 @@ namespace VCDiffDotNet.LowLevel
             // Re-initialising frees the previous native object before allocating a new one.
             if (this.vcdiffWrapper != null)
             {
-                VCDiffWrapper* object1 = this.vcdiffWrapper;
-                NativeMethods.Destroy(object1);      // Calling the destructor
-                NativeMethods.delete(object1);
+                NativeMethods.Destroy(this.vcdiffWrapper);      // Calling the destructor
+                NativeMethods.delete(this.vcdiffWrapper);
             }
-            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)NativeMethods.@new((uint)40));
-            VCDiffWrapper* object2;
+            VCDiffWrapper* memory = (VCDiffWrapper*)NativeMethods.@new(40);
+            VCDiffWrapper* wrapper;
             // If construction throws, the raw block is freed. Otherwise vcdiffWrapper takes
             // ownership.
             bool constructed = false;
             try
             {
-                object2 = memory != null ? NativeMethods.Construct(memory) : null;
+                wrapper = memory != null ? NativeMethods.Construct(memory) : null;
                 constructed = true;
             }
             finally
@@ -40,16 +39,15 @@ namespace VCDiffDotNet.LowLevel
                 if (!constructed)
                     NativeMethods.delete(memory);
             }
-            this.vcdiffWrapper = object2;
+            this.vcdiffWrapper = wrapper;
 
             // Order matters: the limits are set after construction, the dictionary is passed
             // through SetDictionary, and InitDecoder runs last.
-            NativeMethods.SetAllowVcdTarget(object2, allow_vcd_target);
+            NativeMethods.SetAllowVcdTarget(wrapper, allow_vcd_target);
             // The int limits are reinterpreted as uint, so a negative value wraps. For example, -1
             // becomes 4294967295.
             NativeMethods.SetMaximumTargetFileSize(this.vcdiffWrapper, (uint)max_target_file_size);
-            object2 = this.vcdiffWrapper;
-            NativeMethods.SetMaximumTargetWindowSize(object2, (uint)max_target_window_size);
+            NativeMethods.SetMaximumTargetWindowSize(this.vcdiffWrapper, (uint)max_target_window_size);
 
             // The unmanaged copy exists only for the SetDictionary call and is freed right after it.
             IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(source.Length);
@@ -58,8 +56,7 @@ namespace VCDiffDotNet.LowLevel
                 //copy the managed byte array to the unmanaged memory.
                 System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
 
-                object2 = this.vcdiffWrapper;
-                NativeMethods.SetDictionary(object2, (sbyte*)p.ToPointer(), (uint)source.Length);
+                NativeMethods.SetDictionary(this.vcdiffWrapper, (sbyte*)p.ToPointer(), (uint)source.Length);
             }
             finally
             {
@@ -110,9 +107,8 @@ namespace VCDiffDotNet.LowLevel
         {
             if (this.vcdiffWrapper != null)
             {
-                VCDiffWrapper* object1 = this.vcdiffWrapper;
-                NativeMethods.Destroy(object1);
-                NativeMethods.delete(object1);
+                NativeMethods.Destroy(this.vcdiffWrapper);
+                NativeMethods.delete(this.vcdiffWrapper);
                 // Clearing the pointer makes a repeated Dispose a no-op.
                 this.vcdiffWrapper = null;
             }

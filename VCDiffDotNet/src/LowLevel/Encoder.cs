@@ -24,19 +24,18 @@ namespace VCDiffDotNet.LowLevel
             // be re-initialised with another dictionary.
             if (this.vcdiffWrapper != null)
             {
-                VCDiffWrapper* object1 = this.vcdiffWrapper;
-                NativeMethods.Destroy(object1);      // Calling the destructor
-                NativeMethods.delete(object1);
+                NativeMethods.Destroy(this.vcdiffWrapper);      // Calling the destructor
+                NativeMethods.delete(this.vcdiffWrapper);
             }
-            VCDiffWrapper* memory = unchecked((VCDiffWrapper*)NativeMethods.@new((uint)40));
-            VCDiffWrapper* object2;
+            VCDiffWrapper* memory = (VCDiffWrapper*)NativeMethods.@new(40);
+            VCDiffWrapper* wrapper;
             // If the construction step throws, the finally frees the raw block so it does not
             // leak. Once constructed, ownership passes to vcdiffWrapper.
             bool constructed = false;
             try
             {
-                // A failed raw allocation leaves object2 null.
-                object2 = memory != null ? NativeMethods.Construct(memory) : null;
+                // A failed raw allocation leaves wrapper null.
+                wrapper = memory != null ? NativeMethods.Construct(memory) : null;
                 constructed = true;
             }
             finally
@@ -44,8 +43,8 @@ namespace VCDiffDotNet.LowLevel
                 if (!constructed)
                     NativeMethods.delete(memory);
             }
-            this.vcdiffWrapper = object2;
-            NativeMethods.SetEncoderFlags(object2, checksum, interleaved, json, target_matches);
+            this.vcdiffWrapper = wrapper;
+            NativeMethods.SetEncoderFlags(wrapper, checksum, interleaved, json, target_matches);
 
             // The unmanaged copy of the dictionary lives only for the SetDictionary call. It is freed
             // before InitEncoder runs.
@@ -55,8 +54,7 @@ namespace VCDiffDotNet.LowLevel
                 //copy the managed byte array to the unmanaged memory.
                 System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
 
-                VCDiffWrapper* object3 = this.vcdiffWrapper;
-                NativeMethods.SetDictionary(object3, (sbyte*)p.ToPointer(), (uint)source.Length);
+                NativeMethods.SetDictionary(this.vcdiffWrapper, (sbyte*)p.ToPointer(), (uint)source.Length);
             }
             finally
             {
@@ -110,9 +108,8 @@ namespace VCDiffDotNet.LowLevel
         {
             if (this.vcdiffWrapper != null)
             {
-                VCDiffWrapper* object1 = this.vcdiffWrapper;
-                NativeMethods.Destroy(object1);
-                NativeMethods.delete(object1);
+                NativeMethods.Destroy(this.vcdiffWrapper);
+                NativeMethods.delete(this.vcdiffWrapper);
                 this.vcdiffWrapper = null;
             }
         }
