@@ -93,11 +93,6 @@ namespace VCDiffDotNet
             return chunk;
         }
 
-        private void __finalize()
-        {
-            return;
-        }
-
         [return: MarshalAs(UnmanagedType.U1)]
         private bool WriteOutput(Stream stream, byte[] bytes)
         {

@@ -103,7 +103,7 @@ namespace VCDiffDotNet.LowLevel
             this.vcdiffWrapper = null;
         }
 
-        private unsafe void __dtor()
+        private unsafe void ReleaseWrapper()
         {
             if (this.vcdiffWrapper != null)
             {
@@ -114,16 +114,11 @@ namespace VCDiffDotNet.LowLevel
             }
         }
 
-        private void __finalize()
-        {
-            return;
-        }
-
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
-                this.__dtor();
+                this.ReleaseWrapper();
         }
 
         public void Dispose()
