@@ -50,17 +50,17 @@ namespace VCDiffDotNet.LowLevel
             NativeMethods.SetMaximumTargetWindowSize(this.vcdiffWrapper, (uint)max_target_window_size);
 
             // The unmanaged copy exists only for the SetDictionary call and is freed right after it.
-            IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(source.Length);
+            IntPtr p = Marshal.AllocHGlobal(source.Length);
             try
             {
                 //copy the managed byte array to the unmanaged memory.
-                System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
+                Marshal.Copy(source, 0, p, source.Length);
 
                 NativeMethods.SetDictionary(this.vcdiffWrapper, (sbyte*)p.ToPointer(), (uint)source.Length);
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
+                Marshal.FreeHGlobal(p);
             }
 
             NativeMethods.InitDecoder(this.vcdiffWrapper);

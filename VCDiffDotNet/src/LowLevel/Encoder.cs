@@ -12,7 +12,7 @@ namespace VCDiffDotNet.LowLevel
     {
         unsafe private VCDiffWrapper* vcdiffWrapper;
 
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool InitEncoder(
             byte[] source,
             [System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool checksum,
@@ -48,24 +48,24 @@ namespace VCDiffDotNet.LowLevel
 
             // The unmanaged copy of the dictionary lives only for the SetDictionary call. It is freed
             // before InitEncoder runs.
-            IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(source.Length);
+            IntPtr p = Marshal.AllocHGlobal(source.Length);
             try
             {
                 //copy the managed byte array to the unmanaged memory.
-                System.Runtime.InteropServices.Marshal.Copy(source, 0, p, source.Length);
+                Marshal.Copy(source, 0, p, source.Length);
 
                 NativeMethods.SetDictionary(this.vcdiffWrapper, (sbyte*)p.ToPointer(), (uint)source.Length);
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
+                Marshal.FreeHGlobal(p);
             }
             // The result of InitEncoder is the outcome of initialisation, returned as a one-byte bool.
             return NativeMethods.InitEncoder(this.vcdiffWrapper);
         }
 
         // Each step hands its native output to Tools.Convert, which frees it.
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool StartEncoding(out byte[] output)
         {
             sbyte* buff;
@@ -75,7 +75,7 @@ namespace VCDiffDotNet.LowLevel
             return result;
         }
 
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool EncodeChunk(byte[] data, out byte[] output)
         {
             sbyte* buff;
@@ -89,7 +89,7 @@ namespace VCDiffDotNet.LowLevel
             return result;
         }
 
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool FinishEncoding(out byte[] output)
         {
             sbyte* buff;
